@@ -221,6 +221,8 @@ namespace UpdateUtilitiesAndAppsIfOlderExtension
                                 parentDirectory), 
                             rollbackException);
                     }
+
+                    throw;
                 }
             }
 
