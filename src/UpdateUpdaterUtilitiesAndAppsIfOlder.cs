@@ -303,10 +303,11 @@ namespace UpdateUtilitiesAndAppsIfOlderExtension
             // making sure that we are running the correct updater, if the version of the updater does not match then it will result in false
             var updateAssembly = Path.Combine(updaterDirectory, PathToUpdater, "FM.Update.dll");
             // Replaces nothing unless the installed FM.Update.dll has a file version equal to this
-            // version. If the FileVersion string cannot be parsed, the Version constructor throws,
-            // and Run does not catch that.
+            // version. A missing or unparsable FileVersion does not match.
+            Version updaterVersion;
             if (!(new FileInfo(updateAssembly)).Exists ||
-                    (new Version(FileVersionInfo.GetVersionInfo(updateAssembly).FileVersion)) != thisVersion)
+                    !Version.TryParse(FileVersionInfo.GetVersionInfo(updateAssembly).FileVersion, out updaterVersion) ||
+                    updaterVersion != thisVersion)
             {
                 return false;
             }
@@ -327,8 +328,11 @@ namespace UpdateUtilitiesAndAppsIfOlderExtension
                     {
                         // Stops at the first library older than this version. A single older dll
                         // in any whitelisted folder is enough to trigger a replace of every
-                        // whitelisted folder.
-                        shouldUpdate = thisVersion > new Version(FileVersionInfo.GetVersionInfo(files[fileIndex++]).FileVersion);
+                        // whitelisted folder. A dll with a missing or unparsable FileVersion is
+                        // not counted as older.
+                        Version fileVersion;
+                        shouldUpdate = Version.TryParse(FileVersionInfo.GetVersionInfo(files[fileIndex++]).FileVersion, out fileVersion) &&
+                            thisVersion > fileVersion;
                     }
                 }
             }

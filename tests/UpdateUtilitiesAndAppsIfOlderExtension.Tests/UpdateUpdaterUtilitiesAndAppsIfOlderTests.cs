@@ -110,6 +110,12 @@ namespace UpdateUtilitiesAndAppsIfOlderExtension.Tests
             this.WriteUpdater("2.0.0.0", "2.0.0.0");
             Assert.False(extension.Run(this.log, String.Empty, this.updater));
             Assert.Equal(new[] { "App.dll", "old.txt" }, FileNames(Path.Combine(this.updater, "FM.Update.ConsoleApp")));
+
+            // A DLL with no file version, in a folder and as FM.Update.dll
+            WriteFile(Path.Combine(this.updater, "FM.Update.ConsoleApp", "Native.dll"));
+            Assert.False(extension.Run(this.log, String.Empty, this.updater));
+            WriteFile(Path.Combine(this.updater, "FM.Update", "FM.Update.dll"));
+            Assert.False(extension.Run(this.log, String.Empty, this.updater));
         }
 
         [Fact]
