@@ -93,7 +93,7 @@ namespace UpdateUtilitiesAndAppsIfOlderExtension
                 // Source folders come from the given source path. If no path was given, they come
                 // from an "FM.Updater" folder next to this assembly. Only subfolders whose names
                 // end with a whitelisted name are kept.
-                var pathToSourceDirectory 
+                var sourcePaths 
                     = (!string.IsNullOrWhiteSpace(this.sourcePath)) ?
                         this.GetSourceDirectories(this.sourcePath) 
                         :
@@ -101,7 +101,7 @@ namespace UpdateUtilitiesAndAppsIfOlderExtension
 
                 // Both the version gate and the age check happen before anything is moved. A false
                 // result leaves every folder untouched.
-                if (ShouldUpdateLocalFolder(updaterBaseFolder, pathToSourceDirectory, thisVersion))
+                if (ShouldUpdateLocalFolder(updaterBaseFolder, sourcePaths, thisVersion))
                 {
                     log.LogProgress("Replacing updater folder contents with the respective extension content");
                     WriteToTemp(this.tempLog, "Replacing updater folder contents with the respective extension content", true);
@@ -109,7 +109,7 @@ namespace UpdateUtilitiesAndAppsIfOlderExtension
                     {
                         // Folders are processed one at a time. A thrown exception stops the loop,
                         // so any folders already replaced stay replaced, and Run returns false.
-                        isUpdated = ReplaceForFolders(updaterBaseFolder, pathToSourceDirectory, thisVersion);
+                        isUpdated = ReplaceForFolders(updaterBaseFolder, sourcePaths, thisVersion);
                         log.LogProgress(isUpdated ? "Replace was successful" : "Replace was not successful");
                         WriteToTemp(this.tempLog, isUpdated ? "Replace was successful" : "Replace was not successful", true);
                     }
@@ -233,8 +233,8 @@ namespace UpdateUtilitiesAndAppsIfOlderExtension
         {
             try
             {
-                var sourceFiles = GetFiles(targetPath);
-                foreach (var file in sourceFiles)
+                var filesToDelete = GetFiles(targetPath);
+                foreach (var file in filesToDelete)
                 {
                     File.Delete(file);
                 }
@@ -393,10 +393,10 @@ namespace UpdateUtilitiesAndAppsIfOlderExtension
             var fullPath = Path.Combine(Path.GetTempPath(), name);
             // The file is opened and closed for each message, so each line is flushed to disk even
             // if a later step fails.
-            using (var tWriter = new StreamWriter(fullPath, append))
+            using (var writer = new StreamWriter(fullPath, append))
             {
-                tWriter.WriteLine(message);
-                tWriter.Flush();
+                writer.WriteLine(message);
+                writer.Flush();
             }
         }
     }
