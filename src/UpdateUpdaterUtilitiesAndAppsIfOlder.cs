@@ -162,7 +162,7 @@ namespace UpdateUtilitiesAndAppsIfOlderExtension
             foreach (var sourcePath in sourcePaths)
             {
                 var targetPath = Path.Combine(updaterBaseFolder, new DirectoryInfo(sourcePath).Name);
-                var backupPath = Path.Combine(Path.Combine(targetPath, @"Version_previous_to_" + thisVersion + "_backup"));
+                var backupPath = Path.Combine(targetPath, "Version_previous_to_" + thisVersion + "_backup");
                 Directory.CreateDirectory(backupPath);
 
                 // moving files to a backup
